@@ -46,7 +46,6 @@ namespace Autodesk.AECC.Interop.UiSurvey
     [Guid("E9390005-008A-4186-8DF9-3D5372B7DC57")]
     public sealed class AeccSurveyApplication
     {
-        private static readonly object RegisterLock = new object();
         private static bool _registered;
 
         public AeccSurveyDocument ActiveDocument { get; private set; } = null!;
@@ -59,15 +58,12 @@ namespace Autodesk.AECC.Interop.UiSurvey
         /// <summary>Registers this class for its CLSID; a second call does nothing.</summary>
         public static void Register()
         {
-            lock (RegisterLock)
-            {
-                if (_registered)
-                    return;
-                new Harmony("stand-in.survey-com-registration").Patch(
-                    AccessTools.Method(typeof(Marshal), nameof(Marshal.GetTypeFromCLSID), new[] { typeof(Guid) }),
-                    prefix: new HarmonyMethod(typeof(AeccSurveyApplication), nameof(GetTypeFromClsidPrefix)));
-                _registered = true;
-            }
+            if (_registered)
+                return;
+            new Harmony("stand-in.survey-com-registration").Patch(
+                AccessTools.Method(typeof(Marshal), nameof(Marshal.GetTypeFromCLSID), new[] { typeof(Guid) }),
+                prefix: new HarmonyMethod(typeof(AeccSurveyApplication), nameof(GetTypeFromClsidPrefix)));
+            _registered = true;
         }
 
         private static bool GetTypeFromClsidPrefix(Guid __0, ref Type? __result)
