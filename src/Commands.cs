@@ -63,7 +63,7 @@ namespace MDT_Survey_Import
             }
 
             System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-            long totalCreated = 0;
+            long totalIndexed = 0;
             long totalUpdated = 0;
             long totalUnmatched = 0;
             long totalMalformed = 0;
@@ -72,7 +72,7 @@ namespace MDT_Survey_Import
             {
                 // The index is built once per run; each import line then costs one dictionary
                 // lookup instead of a scan of all points.
-                Dictionary<string, ObjectId> pointsById = BuildPointIndex(civDoc, tr, editor, out totalCreated);
+                Dictionary<string, ObjectId> pointsByName = BuildPointIndex(civDoc, tr, editor, out totalIndexed);
                 PropertySetTools ps = new PropertySetTools(database, tr);
 
                 foreach (string file in importFiles)
@@ -95,7 +95,7 @@ namespace MDT_Survey_Import
                             continue;
                         }
 
-                        if (!pointsById.TryGetValue(fields[0], out ObjectId pointId))
+                        if (!pointsByName.TryGetValue(fields[0], out ObjectId pointId))
                         {
                             totalUnmatched++;
                             continue;
@@ -124,7 +124,7 @@ namespace MDT_Survey_Import
             sw.Stop();
             // The first figure is the number of drawing points indexed, not the number of lines
             // read.
-            editor.WriteMessage($"\nProcessed {totalCreated} points; updated {totalUpdated}, unmatched {totalUnmatched}, malformed {totalMalformed} in {sw.ElapsedMilliseconds / 1000.0:F2} s.");
+            editor.WriteMessage($"\nProcessed {totalIndexed} points; updated {totalUpdated}, unmatched {totalUnmatched}, malformed {totalMalformed} in {sw.ElapsedMilliseconds / 1000.0:F2} s.");
         }
 
         private static Dictionary<string, ObjectId> BuildPointIndex(
