@@ -19,7 +19,7 @@ namespace MDT_Survey_Import
 
         private readonly Database _db;
         private readonly Transaction _tr;
-        private readonly DictionaryPropertySetDefinitions _dpsd;
+        private readonly DictionaryPropertySetDefinitions _definitions;
         private readonly Dictionary<string, PsEntry> _psCache;
         private readonly HashSet<string> _invalidNames;
         private readonly HashSet<string> _reportedRenames;
@@ -28,13 +28,13 @@ namespace MDT_Survey_Import
         {
             _db = db;
             _tr = tr;
-            _dpsd = new DictionaryPropertySetDefinitions(db);
+            _definitions = new DictionaryPropertySetDefinitions(db);
             // Case-insensitive keys, so "Owner" and "OWNER" map to the same definition.
             _psCache = new Dictionary<string, PsEntry>(StringComparer.OrdinalIgnoreCase);
             _invalidNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             _reportedRenames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (ObjectId defId in _dpsd.Records)
+            foreach (ObjectId defId in _definitions.Records)
             {
                 PropertySetDefinition definition = (PropertySetDefinition)tr.GetObject(defId, OpenMode.ForRead);
                 // Preloads existing definitions so repeated names cost no dictionary lookup.
@@ -109,7 +109,7 @@ namespace MDT_Survey_Import
 
             try
             {
-                _dpsd.AddNewRecord(name, def);
+                _definitions.AddNewRecord(name, def);
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex) when (ex.ErrorStatus == ErrorStatus.InvalidKey)
             {
@@ -124,7 +124,7 @@ namespace MDT_Survey_Import
                 try { def.Dispose(); } catch (Autodesk.AutoCAD.Runtime.Exception) { }
                 // The definition already exists under another case or outside the cache; reuse it
                 // and record its stored name.
-                ObjectId existingId = _dpsd.GetAt(name);
+                ObjectId existingId = _definitions.GetAt(name);
                 if (existingId.IsNull) throw;
                 PropertySetDefinition existing = (PropertySetDefinition)_tr.GetObject(existingId, OpenMode.ForRead);
                 PsEntry fromDb = new PsEntry(existingId, existing.Name);
@@ -136,8 +136,8 @@ namespace MDT_Survey_Import
             // kept on commit.
             _tr.AddNewlyCreatedDBObject(def, true);
 
-            ObjectId defIdAfter = _dpsd.GetAt(name);
-            PsEntry newEntry = new PsEntry(defIdAfter, name);
+            ObjectId newDefId = _definitions.GetAt(name);
+            PsEntry newEntry = new PsEntry(newDefId, name);
             _psCache[name] = newEntry;
             return newEntry;
         }
